@@ -16,14 +16,6 @@ using SeasideResearch.LibCurlNet;
 
 namespace WpfFTP.Views
 {
-    public delegate void Delegate_setBytesToUpload(Int64 size);
-    public delegate void Delegate_setCurrentyUploadedBytes(Int64 size);
-    public delegate void Delegate_setFileName(string name);
-    public delegate void Delegate_setFileSize(Int64 size);
-    public delegate void Delegate_setCurrentyUploadedFileBytes(Int64 size);
-    public delegate void Delegate_setMessages(string message);
-    public delegate void Delegate_setUploadSpeed(Int64 speed);
-    
     public partial class FTPStateVisualizerWindow : Window
     {
         private UploadList _uploadList;
