@@ -178,6 +178,15 @@ namespace WpfFTP
                             (buffer, count) => stream.Read(buffer, 0, count)));
                         result = easy.Perform();
                     }
+                    if (result == CURLcode.CURLE_OK)
+                    {
+                        lock (_progressLock)
+                        {
+                            _previousFilesUploaded += size;
+                            _currentFileUploaded = 0;
+                            SuccessfullyUploadedFiles.Add(file.Key);
+                        }
+                    }
                     if (_stopRequested)
                     {
                         return;
@@ -186,12 +195,6 @@ namespace WpfFTP
                     {
                         ReportFailure(easy, result);
                         return;
-                    }
-                    lock (_progressLock)
-                    {
-                        _previousFilesUploaded += size;
-                        _currentFileUploaded = 0;
-                        SuccessfullyUploadedFiles.Add(file.Key);
                     }
                     if (FileUploaded != null)
                     {

@@ -112,10 +112,9 @@ namespace WpfFTP.Tests
         }
 
         /// <summary>
-        /// Runs an upload as the window does, joining WorkingThread in the failure callbacks, and
-        /// waits for its end.
+        /// Starts an upload as the window does, joining WorkingThread in the failure callbacks.
         /// </summary>
-        FileUploader Upload(string host, string password, string baseDir, List<string> alreadyUploaded)
+        FileUploader Start(string host, string password, string baseDir, List<string> alreadyUploaded)
         {
             Reader reader = new Reader { Host = host, UserName = FtpServer.User, UserPass = password };
             UploadList list = new UploadList(
@@ -150,6 +149,12 @@ namespace WpfFTP.Tests
                 }
             });
             uploader.DoWork(list, alreadyUploaded);
+            return uploader;
+        }
+
+        FileUploader Upload(string host, string password, string baseDir, List<string> alreadyUploaded)
+        {
+            FileUploader uploader = Start(host, password, baseDir, alreadyUploaded);
             Assert.True(_done.Wait(30000), "the upload did not end");
             return uploader;
         }
@@ -218,6 +223,21 @@ namespace WpfFTP.Tests
 
             Assert.StartsWith("temporary Native ", _events.Last());
             Assert.NotEqual("temporary Native 0", _events.Last());
+        }
+
+        [Fact]
+        public void RequestStopAbortsWithoutCallback()
+        {
+            // A server that accepts the connection and never answers keeps libcurl waiting.
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            FileUploader uploader = Start(silent.LocalEndpoint.ToString(), FtpServer.Password, "cases/fifth", new List<string>());
+            Thread.Sleep(500);
+            uploader.RequestStop("stopped by the test");
+
+            Assert.True(uploader.WorkingThread.Join(10000), "the transfer was not aborted");
+            silent.Stop();
+            Assert.Equal(new[] { "total 21", "begin scan ä.stl 10" }, _events);
         }
     }
 }
