@@ -84,24 +84,24 @@ namespace WpfFTP.Views
 
             tUpdater.IsEnabled = false;
 
-            DelBytes2Upload = size => pBTotalProgress.Maximum = (Int32)size;
+            DelBytes2Upload = size => pBTotalProgress.Maximum = size;
             DelCurrentyUploaded = size => { 
                 // Progress is updated only while the value is within the current maximum.
                 if(size <= pBTotalProgress.Maximum){
-                    pBTotalProgress.Value = (Int32)size;
+                    pBTotalProgress.Value = size;
                 }
             };
             DelFile2UploadName = name => lUploadFileName.Content = name;
             DelFileBytes2Upload = size =>
             {
-                pBCurrentProgress.Maximum = (Int32)size;
+                pBCurrentProgress.Maximum = size;
                 lCurrentFileSize.Content = fileSizeRepresent(size);
             };
             DelCurrUploadedFileBytes = size =>
             {
                 if (size <= pBCurrentProgress.Maximum)
                 {
-                    pBCurrentProgress.Value = (Int32)size;
+                    pBCurrentProgress.Value = size;
                 }
             };
             DelMessages = message =>
@@ -206,7 +206,7 @@ namespace WpfFTP.Views
                         lTotalUploadSize.Content = fileSizeRepresent(s)),
                 size);
             pBTotalProgress.Dispatcher.BeginInvoke(
-                (Delegate_setBytesToUpload)((Int64 s) => pBTotalProgress.Maximum = (Int32)s), size);
+                (Delegate_setBytesToUpload)((Int64 s) => pBTotalProgress.Maximum = s), size);
         }
 
 
