@@ -106,10 +106,9 @@ namespace WpfFTP.Views
             };
             DelMessages = message =>
             {
-                string mess = message;
-                if (mess != "")
+                if (message != "")
                 {
-                    para.Inlines.Add(new Run(mess));
+                    para.Inlines.Add(new Run(message));
                     rtbMessageList.ScrollToEnd();
                 }
             };
@@ -213,13 +212,12 @@ namespace WpfFTP.Views
         private static string fileSizeRepresent(Int64 size)
         {
             string res = "";
-            string strSize = size.ToString();
-            Int64 dig = strSize.Length;
+            int dig = size.ToString().Length;
 
             // Picks the unit from the decimal digit count: 1500 has 4 digits, 4/3-1 = 0, so "1500
             // Byte"; 150000 has 6 digits, 6/3-1 = 1, so "150 Kb"; 1500000 has 7 digits, 7/3-1 = 1,
             // so "1500 Kb".
-            switch ((Int32)(dig / 3) - 1)
+            switch (dig / 3 - 1)
             {
                 case 1:
                     res = (size / 1000) + " Kb";
@@ -437,8 +435,7 @@ namespace WpfFTP.Views
 
                 message = FTP.Translations["WpfFTP.Messages.Wait"];
                 // _delay is in milliseconds; 10000 is shown as 10.
-                int res = _delay / 1000;
-                mess = message + res + FTP.Translations["WpfFTP.Messages.AfterWait"] + Environment.NewLine;
+                mess = message + (_delay / 1000) + FTP.Translations["WpfFTP.Messages.AfterWait"] + Environment.NewLine;
                 rtbMessageList.Dispatcher.BeginInvoke(
                         DelMessages, mess);
 
@@ -582,8 +579,7 @@ namespace WpfFTP.Views
                 aLogin = msg.Split(new char[] { ' ' });
                 msg = aLogin[0] + ' ' + ReplacePassword(aLogin[1]);
             }
-            string mess = msg;
-            rtbMessageList.Dispatcher.BeginInvoke( DelMessages,mess);
+            rtbMessageList.Dispatcher.BeginInvoke( DelMessages,msg);
         }
     }
 }
