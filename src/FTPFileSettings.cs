@@ -4,8 +4,8 @@ namespace WpfFTP {
     /// between tries.
     /// </summary>
     public class FTPFileSettings {
-        const int DefaultCount = 5;
-        const int DefaultWaitTime = 10000;
+        internal const int DefaultCount = 5;
+        internal const int DefaultWaitTime = 10000;
 
         public int Count { get; set; }
         /// <summary>

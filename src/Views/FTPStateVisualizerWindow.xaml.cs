@@ -41,8 +41,8 @@ namespace WpfFTP.Views
 
         bool _isUploadDetailsHidden = false;
         int _counter = 1;
-        int _maxTries = 5;
-        int _delay = 10000;
+        int _maxTries = FTPFileSettings.DefaultCount;
+        int _delay = FTPFileSettings.DefaultWaitTime;
 
         bool _persistentErrorOccured = false;
         /// <summary>
