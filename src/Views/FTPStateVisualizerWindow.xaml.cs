@@ -204,8 +204,7 @@ namespace WpfFTP.Views
                     ((Int64 s) =>
                         lTotalUploadSize.Content = fileSizeRepresent(s)),
                 size);
-            pBTotalProgress.Dispatcher.BeginInvoke(
-                (Delegate_setBytesToUpload)((Int64 s) => pBTotalProgress.Maximum = s), size);
+            pBTotalProgress.Dispatcher.BeginInvoke(DelBytes2Upload, size);
         }
 
 
